@@ -28,8 +28,10 @@ public abstract class SceneTest : IDisposable
     protected static void StartGame(bool hard = false)
     {
         Run("10");
-        if (hard) Run("Horizontal=1 12");
-        Run("Vertical=-1 12");
+        if (hard) Run("Horizontal=1 2");
+        Run("10");
+        Run("Vertical=-1 2");
+        Run("10");
         Run("Return");
         for (int i = 0; i < 400 && App.IsEnd(); i++) Run("1");
         Assert.False(App.IsEnd());
