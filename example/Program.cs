@@ -13,10 +13,14 @@ using UnityEngine.UI;
 public static class Session
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    static List<string> heldAxes = new List<string>();
+    static List<KeyCode> heldKeys = new List<KeyCode>();
 
     public static void Start(string dataFolder)
     {
         MazeScene.Register();
+        heldAxes.Clear();
+        heldKeys.Clear();
         Host.Start(MazeScene.Name, dataFolder);
     }
 
@@ -33,6 +37,7 @@ public static class Session
         var output = new StringBuilder();
         var axes = new List<string>();
         var keys = new List<KeyCode>();
+        Input.fingers.Clear();
         foreach (var token in tokens)
         {
             string[] kv = token.Split('=', 2);
@@ -55,10 +60,11 @@ public static class Session
                     break;
             }
         }
+        // What the line before held and this one does not is released now: what two lines in a row hold stays held.
+        foreach (var a in heldAxes.Except(axes)) Input.SetAxis(a, 0);
+        foreach (var k in heldKeys.Except(keys)) Input.SetKey(k, false);
+        (heldAxes, heldKeys) = (axes, keys);
         Host.RunFrames(frames);
-        foreach (var a in axes) Input.SetAxis(a, 0);
-        foreach (var k in keys) Input.SetKey(k, false);
-        Input.fingers.Clear();
         output.Append(Screen());
         if (Host.QuitRequested) output.AppendLine("quit");
         return output.ToString();
