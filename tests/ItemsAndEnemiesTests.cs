@@ -76,6 +76,7 @@ public class EnemiesTests : SceneTest
     {
         StartGame();
         var enemy = OnlyEnemy();
+        enemy.transform.position = Player.transform.position + new Vector3(0, -0.1f, 0);
         Player.transform.position = enemy.transform.position + new Vector3(0, 1.0f, 0);
         Player.GetComponent<Rigidbody>().linearVelocity = new Vector3(0, -3, 0);
         string shown = Run("2");
@@ -95,7 +96,12 @@ public class EnemiesTests : SceneTest
     {
         StartGame();
         var enemy = OnlyEnemy();
-        void Bump() { Player.transform.position = enemy.transform.position + new Vector3(0.85f, 0.1f, 0); }
+        Vector3 open = Player.transform.position + new Vector3(-0.5f, -0.1f, 0);
+        void Bump()
+        {
+            enemy.transform.position = open;
+            Player.transform.position = open + new Vector3(0.85f, 0.1f, 0);
+        }
         Bump();
         string shown = Run("1");
         Assert.Equal("90%", Text("PowerText"));
@@ -107,6 +113,7 @@ public class EnemiesTests : SceneTest
         Run("1");
         Assert.Equal("90%", Text("PowerText"));
 
+        Player.transform.position += new Vector3(0, 0, 3);
         Run("50");
         App.power = 10;
         Bump();
