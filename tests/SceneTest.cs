@@ -17,7 +17,11 @@ public abstract class SceneTest : IDisposable
         Session.Start(Folder);
     }
 
-    public void Dispose() => Directory.Delete(Folder, true);
+    public void Dispose()
+    {
+        Directory.Delete(Folder, true);
+        Assert.Empty(Host.Errors);
+    }
 
     protected static string Run(string line) => Session.Run(line);
 
