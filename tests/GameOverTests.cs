@@ -9,9 +9,7 @@ public class GameOverTests : SceneTest
 
     static void ScoreAnItem()
     {
-        var item = GameObject.FindGameObjectsWithTag("item")[0];
-        Player.transform.position = new Vector3(item.transform.position.x, 0.5f, item.transform.position.z);
-        Run("1");
+        PutPlayer(GameObject.FindGameObjectsWithTag("item")[0].transform.position);
     }
 
     static string LosePower()
@@ -47,8 +45,7 @@ public class GameOverTests : SceneTest
         Assert.Equal(0, App.totalScore);
         Assert.Equal(3, GameObject.FindGameObjectsWithTag("item").Length);
         Assert.Equal(2, GameObject.FindGameObjectsWithTag("enemy").Length);
-        for (int i = 0; i < 300 && App.IsEnd(); i++) Run("1");
-        Assert.False(App.IsEnd());
+        RunUntil(() => !App.IsEnd(), 300);
         Assert.Equal(goal, GameObject.Find("goal").transform.position);
         Assert.Equal("[EASY] Stage: 1", Text("StageText"));
         Assert.Equal("100%", Text("PowerText"));

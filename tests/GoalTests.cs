@@ -6,23 +6,11 @@ public class GoalTests : SceneTest
 {
     static GameObject Goal => GameObject.Find("goal");
 
-    static string Put(Vector3 p, int frames = 1)
-    {
-        Player.transform.position = new Vector3(p.x, 0.5f, p.z);
-        return Run(frames.ToString());
-    }
-
     static void CollectAll()
     {
-        foreach (var item in GameObject.FindGameObjectsWithTag("item")) Put(item.transform.position);
+        foreach (var item in GameObject.FindGameObjectsWithTag("item")) PutPlayer(item.transform.position);
         Assert.Equal(0, App.itemsRemaining);
         Run("101");
-    }
-
-    static void RunUntil(System.Func<bool> done, int limit = 1000)
-    {
-        for (int i = 0; i < limit && !done(); i++) Run("1");
-        Assert.True(done());
     }
 
     [Fact]
@@ -30,7 +18,7 @@ public class GoalTests : SceneTest
     {
         StartGame();
         Vector3 outward = Goal.transform.up;
-        Put(Goal.transform.position - new Vector3(outward.x, 0, outward.z) * 1.2f);
+        PutPlayer(Goal.transform.position - new Vector3(outward.x, 0, outward.z) * 1.2f);
         Assert.Equal("Get all items first!\n3 left", Text("MessageText"));
         Vector3 away = Player.transform.position - Goal.transform.position;
         Assert.True(Vector3.Dot(Player.GetComponent<Rigidbody>().linearVelocity, new Vector3(away.x, 0, away.z)) > 0);
@@ -46,7 +34,7 @@ public class GoalTests : SceneTest
         CollectAll();
         var door = Goal.GetComponentInChildren<GoalDoorScript>();
         Quaternion closed = door.transform.localRotation;
-        string shown = Put(Goal.transform.position);
+        string shown = PutPlayer(Goal.transform.position);
         Assert.Equal("STAGE CLEAR!", Text("MessageText"));
         Assert.Contains("sound seStageClear", shown);
         Assert.False(App.bgmSource.isPlaying);
@@ -76,7 +64,7 @@ public class GoalTests : SceneTest
         App.StartStage(4);
         RunUntil(() => !App.IsEnd());
         CollectAll();
-        Put(Goal.transform.position);
+        PutPlayer(Goal.transform.position);
         RunUntil(() => Text("MessageText")?.Contains("CONGRATULATIONS!") == true);
         Assert.Contains("Cleared Stage 1 to 4!", Text("MessageText"));
         Assert.Equal("bgmCelebration", App.bgmSource.clip.name);

@@ -5,12 +5,7 @@ using Xunit;
 
 public class ItemsTests : SceneTest
 {
-    static string Touch(GameObject item)
-    {
-        Vector3 p = item.transform.position;
-        Player.transform.position = new Vector3(p.x, 0.5f, p.z);
-        return Run("1");
-    }
+    static string Touch(GameObject item) => PutPlayer(item.transform.position);
 
     [Fact]
     public void PickingItemsAddsPowerScoreAndShowsFloatingText()

@@ -83,7 +83,7 @@ public class MenuTests : SceneTest
         Run("slide=StageSlider=2");
         Assert.Equal("2", Text("StageValueText"));
         Run("click=StageStartButton");
-        for (int i = 0; i < 400 && (App.currentStage != 2 || App.IsEnd()); i++) Run("1");
+        RunUntil(() => App.currentStage == 2 && !App.IsEnd(), 400);
         Assert.Equal("[EASY] Stage: 2", Text("StageText"));
         Assert.Equal(1f, Time.timeScale);
 
@@ -103,9 +103,7 @@ public class MenuTests : SceneTest
         Vector3 saved = Player.transform.position;
         Run("JoystickButton7");
 
-        var item = GameObject.FindGameObjectsWithTag("item")[0];
-        Player.transform.position = new Vector3(item.transform.position.x, 0.5f, item.transform.position.z);
-        Run("1");
+        PutPlayer(GameObject.FindGameObjectsWithTag("item")[0].transform.position);
         App.LossPower(30);
         Assert.Equal(2, GameObject.FindGameObjectsWithTag("item").Length);
 

@@ -37,8 +37,21 @@ public abstract class SceneTest : IDisposable
         Run("Vertical=-1 2");
         Run("10");
         Run("Return");
-        for (int i = 0; i < 400 && App.IsEnd(); i++) Run("1");
-        Assert.False(App.IsEnd());
+        RunUntil(() => !App.IsEnd(), 400);
+    }
+
+    /// <summary>Runs frames one at a time until the condition holds, failing past the limit.</summary>
+    protected static void RunUntil(Func<bool> done, int limit = 1000)
+    {
+        for (int i = 0; i < limit && !done(); i++) Run("1");
+        Assert.True(done());
+    }
+
+    /// <summary>Puts the chick on the ground at p's x and z, then runs frames.</summary>
+    protected static string PutPlayer(Vector3 p, int frames = 1)
+    {
+        Player.transform.position = new Vector3(p.x, 0.5f, p.z);
+        return Run(frames.ToString());
     }
 
     protected static string Text(string name) => Session.Find(name)?.GetComponent<TMPro.TMP_Text>().text;

@@ -10,8 +10,7 @@ public class StageStartTests : SceneTest
     static void PlayStage(int stage)
     {
         App.StartStage(stage);
-        for (int i = 0; i < 300 && App.IsEnd(); i++) Run("1");
-        Assert.False(App.IsEnd());
+        RunUntil(() => !App.IsEnd(), 300);
     }
 
     [Fact]
