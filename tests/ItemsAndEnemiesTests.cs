@@ -7,10 +7,17 @@ public class ItemsTests : SceneTest
 {
     static string Touch(GameObject item) => PutPlayer(item.transform.position);
 
+    // An enemy may stand on an item's cell: these tests are about items alone.
+    static void StartWithoutEnemies()
+    {
+        StartGame();
+        foreach (var e in GameObject.FindGameObjectsWithTag("enemy")) Object.Destroy(e);
+    }
+
     [Fact]
     public void PickingItemsAddsPowerScoreAndShowsFloatingText()
     {
-        StartGame();
+        StartWithoutEnemies();
         var items = GameObject.FindGameObjectsWithTag("item");
         var first = items[0].GetComponent<ItemScript>();
         int points = first.scorePoints;
@@ -33,7 +40,7 @@ public class ItemsTests : SceneTest
     [Fact]
     public void PowerIsCappedAndTheLastItemCompletesTheSet()
     {
-        StartGame();
+        StartWithoutEnemies();
         var items = GameObject.FindGameObjectsWithTag("item");
         App.LossPower(30);
         int recovery = items[0].GetComponent<ItemScript>().recoveryAmount;
