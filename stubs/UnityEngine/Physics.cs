@@ -99,7 +99,16 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5;
         public static Vector3 gravity = new Vector3(0, -9.81f, 0);
-        static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
+        static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>(new EitherOrder());
+
+        // A contact is between two colliders, whichever of them is named first.
+        sealed class EitherOrder : IEqualityComparer<(Collider, Collider)>
+        {
+            public bool Equals((Collider, Collider) p, (Collider, Collider) q) =>
+                ReferenceEquals(p.Item1, q.Item1) && ReferenceEquals(p.Item2, q.Item2) ||
+                ReferenceEquals(p.Item1, q.Item2) && ReferenceEquals(p.Item2, q.Item1);
+            public int GetHashCode((Collider, Collider) p) => p.Item1.GetHashCode() ^ p.Item2.GetHashCode();
+        }
 
         internal static void Reset() => touching.Clear();
 
@@ -109,7 +118,7 @@ namespace UnityEngine
         internal static void Step(float dt)
         {
             var colliders = Colliders();
-            var now = new HashSet<(Collider, Collider)>();
+            var now = new HashSet<(Collider, Collider)>(new EitherOrder());
             foreach (var rb in Engine.ActiveObjects().SelectMany(g => g.components).OfType<Rigidbody>().ToList())
             {
                 if (rb.destroyed || rb.isKinematic) continue;
@@ -120,7 +129,7 @@ namespace UnityEngine
                 foreach (var other in colliders)
                 {
                     if (other.destroyed || own.destroyed || other.gameObject == rb.gameObject) continue;
-                    var pair = own.GetHashCode() < other.GetHashCode() ? ((Collider)own, other) : (other, (Collider)own);
+                    var pair = ((Collider)own, other);
                     if (now.Contains(pair) || !Contact(own, other, out Vector3 normal, out float depth, out Vector3 point)) continue;
                     bool trigger = own.isTrigger || other.isTrigger;
                     if (trigger && depth <= 0) continue;
@@ -130,8 +139,8 @@ namespace UnityEngine
                     {
                         if (isNew)
                         {
-                            Notify(own, other, "OnTriggerEnter", other);
-                            Notify(other, own, "OnTriggerEnter", own);
+                            Notify(own, "OnTriggerEnter", other);
+                            Notify(other, "OnTriggerEnter", own);
                         }
                         continue;
                     }
@@ -151,15 +160,15 @@ namespace UnityEngine
                     }
                     if (isNew)
                     {
-                        Notify(own, other, "OnCollisionEnter", new Collision { collider = other, contacts = new[] { new ContactPoint { point = point, normal = normal } } });
-                        Notify(other, own, "OnCollisionEnter", new Collision { collider = own, contacts = new[] { new ContactPoint { point = point, normal = -normal } } });
+                        Notify(own, "OnCollisionEnter", new Collision { collider = other, contacts = new[] { new ContactPoint { point = point, normal = normal } } });
+                        Notify(other, "OnCollisionEnter", new Collision { collider = own, contacts = new[] { new ContactPoint { point = point, normal = -normal } } });
                     }
                 }
             }
             touching = now;
         }
 
-        static void Notify(Collider receiver, Collider other, string message, object arg)
+        static void Notify(Collider receiver, string message, object arg)
         {
             if (receiver.destroyed) return;
             foreach (var b in receiver.gameObject.components.OfType<MonoBehaviour>().ToList())
