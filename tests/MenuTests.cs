@@ -88,6 +88,11 @@ public class MenuTests : SceneTest
         Assert.Equal(1f, Time.timeScale);
 
         Run("JoystickButton7");
+        Assert.Contains("panel StageSelectPanel", Run("click=StageSelectButton"));
+        Assert.DoesNotContain("panel StageSelectPanel", Run("click=VolumePanelBg"));
+        Assert.Equal(1f, Time.timeScale);
+        Assert.DoesNotContain("panel VolumePanel", Run("click=VolumePanelBg"));
+        Assert.Contains("panel VolumePanel", Run("click=MenuButton"));
         Run("click=StageSelectButton");
         Assert.DoesNotContain("panel StageSelectPanel", Run("JoystickButton7"));
         Assert.Equal(1f, Time.timeScale);
