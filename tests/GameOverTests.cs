@@ -60,9 +60,9 @@ public class GameOverTests : SceneTest
         LosePower();
         Assert.Contains($"\"highScoreEasy\": {score}", SystemData);
         Run("Vertical=-1 2");
-        Assert.Equal(Color.yellow, Session.Find("TitleButton").GetComponent<UnityEngine.UI.Image>().color);
+        Assert.Equal(Color.yellow, ColorOf("TitleButton"));
         Run("hover=RetryButton");
-        Assert.Equal(Color.yellow, Session.Find("RetryButton").GetComponent<UnityEngine.UI.Image>().color);
+        Assert.Equal(Color.yellow, ColorOf("RetryButton"));
         Run("click=TitleButton");
         string title = Run("1");
         Assert.Contains("panel TitlePanel", title);

@@ -1,12 +1,9 @@
 using System.IO;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 public class MenuTests : SceneTest
 {
-    static Color ColorOf(string name) => Session.Find(name).GetComponent<Image>().color;
-
     [Fact]
     public void MenuOpensAndClosesStopsTimeAndHighlights()
     {

@@ -55,4 +55,5 @@ public abstract class SceneTest : IDisposable
     }
 
     protected static string Text(string name) => Session.Find(name)?.GetComponent<TMPro.TMP_Text>().text;
+    protected static Color ColorOf(string name) => Session.Find(name).GetComponent<UnityEngine.UI.Image>().color;
 }
