@@ -16,7 +16,7 @@ public class GoalTests : SceneTest
     [Fact]
     public void GoalIsLockedWhileItemsRemain()
     {
-        StartGame();
+        StartWithoutEnemies();
         Vector3 outward = Goal.transform.up;
         PutPlayer(Goal.transform.position - new Vector3(outward.x, 0, outward.z) * 1.2f);
         Assert.Equal("Get all items first!\n3 left", Text("MessageText"));

@@ -7,13 +7,6 @@ public class ItemsTests : SceneTest
 {
     static string Touch(GameObject item) => PutPlayer(item.transform.position);
 
-    // An enemy may stand on an item's cell: these tests are about items alone.
-    static void StartWithoutEnemies()
-    {
-        StartGame();
-        foreach (var e in GameObject.FindGameObjectsWithTag("enemy")) Object.Destroy(e);
-    }
-
     [Fact]
     public void PickingItemsAddsPowerScoreAndShowsFloatingText()
     {

@@ -109,10 +109,9 @@ public class CameraTests : SceneTest
     [Fact]
     public void CameraSwingsBehindTheMovingPlayer()
     {
-        StartGame();
+        StartWithoutEnemies();
         Transform cam = Camera.main.transform;
         foreach (var wall in GameObject.FindGameObjectsWithTag("ob_wall")) Object.Destroy(wall);
-        foreach (var enemy in GameObject.FindGameObjectsWithTag("enemy")) Object.Destroy(enemy);
         float Behind() => Vector3.Dot(-Flat(Player.transform.forward).normalized, Flat(cam.position - Player.transform.position).normalized);
         Run("Horizontal=1 20");
         float before = Behind();

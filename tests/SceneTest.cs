@@ -40,6 +40,13 @@ public abstract class SceneTest : IDisposable
         RunUntil(() => !App.IsEnd(), 400);
     }
 
+    /// <summary>StartGame, then takes the enemies out: one may stand where a test puts the chick.</summary>
+    protected static void StartWithoutEnemies()
+    {
+        StartGame();
+        foreach (var e in GameObject.FindGameObjectsWithTag("enemy")) UnityEngine.Object.Destroy(e);
+    }
+
     /// <summary>Runs frames one at a time until the condition holds, failing past the limit.</summary>
     protected static void RunUntil(Func<bool> done, int limit = 1000)
     {
