@@ -56,7 +56,7 @@ public class EnemiesTests : SceneTest
     static GameObject OnlyEnemy()
     {
         var enemies = GameObject.FindGameObjectsWithTag("enemy");
-        foreach (var e in enemies.Skip(1)) Object.Destroy(e);
+        foreach (var e in enemies.Skip(1)) Object.DestroyImmediate(e);
         return enemies[0];
     }
 
@@ -135,7 +135,7 @@ public class EnemiesTests : SceneTest
     public void InHardAnEnemyChasesAVisiblePlayerOnly()
     {
         StartGame(hard: true);
-        foreach (var w in GameObject.FindGameObjectsWithTag("ob_wall")) Object.Destroy(w);
+        foreach (var w in GameObject.FindGameObjectsWithTag("ob_wall")) Object.DestroyImmediate(w);
         var enemy = OnlyEnemy();
         enemy.transform.position = new Vector3(10, 0.4f, 10);
         Player.transform.position = new Vector3(14, 0.5f, 10);

@@ -111,7 +111,7 @@ public class CameraTests : SceneTest
     {
         StartWithoutEnemies();
         Transform cam = Camera.main.transform;
-        foreach (var wall in GameObject.FindGameObjectsWithTag("ob_wall")) Object.Destroy(wall);
+        foreach (var wall in GameObject.FindGameObjectsWithTag("ob_wall")) Object.DestroyImmediate(wall);
         float Behind() => Vector3.Dot(-Flat(Player.transform.forward).normalized, Flat(cam.position - Player.transform.position).normalized);
         Run("Horizontal=1 20");
         float before = Behind();

@@ -44,7 +44,7 @@ public abstract class SceneTest : IDisposable
     protected static void StartWithoutEnemies()
     {
         StartGame();
-        foreach (var e in GameObject.FindGameObjectsWithTag("enemy")) UnityEngine.Object.Destroy(e);
+        foreach (var e in GameObject.FindGameObjectsWithTag("enemy")) UnityEngine.Object.DestroyImmediate(e);
     }
 
     /// <summary>Runs frames one at a time until the condition holds, failing past the limit.</summary>

@@ -27,7 +27,9 @@ namespace UnityEngine
         public override bool Equals(object o) => ReferenceEquals(this, o);
         public override int GetHashCode() => base.GetHashCode();
 
-        public static void Destroy(Object o) => Engine.Destroy(o);
+        /// <summary>Destroys the object at the end of the frame: until then it is still there and found.</summary>
+        public static void Destroy(Object o) => Engine.doomed.Add(o);
+        public static void DestroyImmediate(Object o) => Engine.Destroy(o);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
