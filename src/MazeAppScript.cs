@@ -1061,13 +1061,13 @@ public class MazeAppScript : MonoBehaviour
         foreach (GameObject s in spheres) Destroy(s);
 
         GameObject[] enemies = GameObject.FindGameObjectsWithTag("enemy");
-        foreach (GameObject e in enemies) Destroy(e);
+        foreach (GameObject e in enemies) DestroyImmediate(e);
 
         GameObject[] currentItems = GameObject.FindGameObjectsWithTag("item");
-        foreach (GameObject it in currentItems) Destroy(it);
+        foreach (GameObject it in currentItems) DestroyImmediate(it);
 
         GameObject goalObj = GameObject.Find("goal");
-        if (goalObj != null) Destroy(goalObj);
+        if (goalObj != null) DestroyImmediate(goalObj);
     }
 
     public void GoodEnd()

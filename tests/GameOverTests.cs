@@ -49,6 +49,20 @@ public class GameOverTests : SceneTest
         Assert.Equal(goal, GameObject.Find("goal").transform.position);
         Assert.Equal("[EASY] Stage: 1", Text("StageText"));
         Assert.Equal("100%", Text("PowerText"));
+
+        // A stage started over an old one (here from stage select) saves only the new stage for Retry.
+        Run("JoystickButton7");
+        Run("click=StageSelectButton");
+        Run("click=StageStartButton");
+        RunUntil(() => App.IsEnd(), 100);
+        RunUntil(() => !App.IsEnd(), 400);
+        goal = GameObject.Find("goal").transform.position;
+        LosePower();
+        Run("Return");
+        Assert.Equal(3, GameObject.FindGameObjectsWithTag("item").Length);
+        Assert.Equal(2, GameObject.FindGameObjectsWithTag("enemy").Length);
+        RunUntil(() => !App.IsEnd(), 300);
+        Assert.Equal(goal, GameObject.Find("goal").transform.position);
     }
 
     [Fact]
