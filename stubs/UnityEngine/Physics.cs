@@ -40,6 +40,7 @@ namespace UnityEngine
     public abstract class Collider : Component
     {
         public bool isTrigger;
+        public bool enabled = true;
         public Vector3 center;
         public abstract Bounds bounds { get; }
         internal Rigidbody body => GetComponent<Rigidbody>();
@@ -113,7 +114,7 @@ namespace UnityEngine
         internal static void Reset() => touching.Clear();
 
         static List<Collider> Colliders() =>
-            Engine.ActiveObjects().SelectMany(g => g.components).OfType<Collider>().ToList();
+            Engine.ActiveObjects().SelectMany(g => g.components).OfType<Collider>().Where(c => c.enabled).ToList();
 
         internal static void Step(float dt)
         {
@@ -125,7 +126,7 @@ namespace UnityEngine
                 if (rb.useGravity) rb.linearVelocity += gravity * dt;
                 rb.transform.position += rb.linearVelocity * dt;
                 var own = rb.GetComponent<SphereCollider>();
-                if (own == null) continue;
+                if (own == null || !own.enabled) continue;
                 foreach (var other in colliders)
                 {
                     if (other.destroyed || own.destroyed || other.gameObject == rb.gameObject) continue;

@@ -308,6 +308,8 @@ public class EnemyMoveScript : MonoBehaviour
             rb.linearVelocity = Vector3.zero;
             rb.isKinematic = true;
         }
+        Collider col = GetComponent<Collider>();
+        if (col != null) col.enabled = false; // 潰れている間に踏み直し・接触されないように
         StartCoroutine(DefeatAnimationRoutine());
     }
 
