@@ -50,7 +50,8 @@ public static class Session
                 case "hover": Act(value, output, g => Pointer(g, EventTriggerType.PointerEnter)); break;
                 case "leave": Act(value, output, g => Pointer(g, EventTriggerType.PointerExit)); break;
                 case "slide":
-                    string[] sv = value.Split('=');
+                    string[] sv = (value ?? "").Split('=');
+                    if (sv.Length < 2) { output.AppendLine("unknown command: " + token); break; }
                     Act(sv[0], output, g => g.GetComponent<Slider>().value = float.Parse(sv[1], Inv));
                     break;
                 default:
