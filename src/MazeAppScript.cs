@@ -598,8 +598,8 @@ public class MazeAppScript : MonoBehaviour
         power = initialPower;
         if (powerSlider != null)
         {
-            powerSlider.maxValue = (float)initialPower;
-            powerSlider.value = (float)power;
+            powerSlider.maxValue = initialPower;
+            powerSlider.value = power;
         }
 
         UpdateHUD();
@@ -1462,7 +1462,7 @@ public class MazeAppScript : MonoBehaviour
             player.transform.position = new Vector3(data.playerX, data.playerY, data.playerZ);
         }
 
-        if (powerSlider != null) powerSlider.value = (float)power;
+        if (powerSlider != null) powerSlider.value = power;
 
         UpdateHUD();
         if (messageText != null)
@@ -1904,7 +1904,7 @@ public class MazeAppScript : MonoBehaviour
         // ハート表示（1個あたり20%、半分以上で満タン表示）
         if (heartImages != null && heartImages.Length == 5)
         {
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < heartImages.Length; i++)
             {
                 int fullThreshold = i * 20 + 11;
                 int halfThreshold = i * 20 + 1;
@@ -1962,7 +1962,7 @@ public class MazeAppScript : MonoBehaviour
                 if (tempSelectedStage < 1) tempSelectedStage = 1;
             }
 
-            if (stageSlider != null) stageSlider.value = (float)tempSelectedStage;
+            if (stageSlider != null) stageSlider.value = tempSelectedStage;
             if (stageValueTextTMP != null) stageValueTextTMP.text = tempSelectedStage.ToString();
 
             if (seSource != null && seMenuSelect != null) seSource.PlayOneShot(seMenuSelect, 1f);
@@ -2762,8 +2762,8 @@ public class MazeAppScript : MonoBehaviour
         if (stageSlider != null)
         {
             stageSlider.minValue = 1f;
-            stageSlider.maxValue = (float)maxAllowed;
-            stageSlider.value = (float)tempSelectedStage;
+            stageSlider.maxValue = maxAllowed;
+            stageSlider.value = tempSelectedStage;
         }
         if (stageValueTextTMP != null) stageValueTextTMP.text = tempSelectedStage.ToString();
 

@@ -205,8 +205,7 @@ public class EnemyMoveScript : MonoBehaviour
         SphereCollider sc = GetComponent<SphereCollider>();
         float checkRadius = 0.35f;
         if (sc != null) {
-            Bounds bounds = sc.bounds;
-            collisionCheckPos = bounds.center; 
+            collisionCheckPos = sc.bounds.center; 
         } else {
             collisionCheckPos += Vector3.up * 0.5f;
         }
