@@ -471,9 +471,9 @@ public class MazeAppScript : MonoBehaviour
             float arcHeight = 0f;
             if (autoHopTimer > WAIT_TIME)
             {
-                float z = autoHopTimer - WAIT_TIME;
+                float hopElapsed = autoHopTimer - WAIT_TIME;
                 float hopDuration = 0.30f;
-                arcHeight = Mathf.Abs(Mathf.Sin(z * (Mathf.PI / hopDuration))) * 0.6f;
+                arcHeight = Mathf.Abs(Mathf.Sin(hopElapsed * (Mathf.PI / hopDuration))) * 0.6f;
 
                 if (arcHeight < 0.05f && !seSource.isPlaying && seHop != null)
                 {
@@ -933,7 +933,7 @@ public class MazeAppScript : MonoBehaviour
         }
     }
 
-    Transform SetupGoal(int mazeW, int gn)
+    Transform SetupGoal(int mazeW, int wallDir)
     {
         float targetPos = 2;
         float targetPos2 = mazeW - 3;
@@ -948,16 +948,16 @@ public class MazeAppScript : MonoBehaviour
         };
 
         float rotY = 0;
-        if (gn == 0) rotY = 0;
-        if (gn == 1) rotY = 180;
-        if (gn == 2) rotY = 90;
-        if (gn == 3) rotY = -90;
+        if (wallDir == 0) rotY = 0;
+        if (wallDir == 1) rotY = 180;
+        if (wallDir == 2) rotY = 90;
+        if (wallDir == 3) rotY = -90;
 
         if (goalPrefab != null)
         {
             Quaternion spawnRot = Quaternion.Euler(0f, rotY, 0f) * goalPrefab.transform.rotation;
 
-            Vector3 startPos = goalPos[gn] + new Vector3(0, dropHeight, 0);
+            Vector3 startPos = goalPos[wallDir] + new Vector3(0, dropHeight, 0);
             GameObject gl = Instantiate(goalPrefab, startPos, spawnRot);
             gl.name = "goal";
 

@@ -45,15 +45,15 @@ public class FollowingCamera : MonoBehaviour
         if ((app != null && (app.IsSettingOpen() || Time.timeScale == 0f))) return;
 
         // ゲームパッドの右スティック入力を取得
-        float vertical = Input.GetAxis(stickXAxis);   // X入力 -> 横回転
-        float horizontal = Input.GetAxis(stickYAxis); // Y入力 -> 距離
+        float stickX = Input.GetAxis(stickXAxis); // X入力 -> 横回転
+        float stickY = Input.GetAxis(stickYAxis); // Y入力 -> 距離
 
         // 閾値以下なら反応させないためにデッドゾーン処理
-        if (Mathf.Abs(vertical) < deadZone) vertical = 0f;
-        if (Mathf.Abs(horizontal) < deadZone) horizontal = 0f;
+        if (Mathf.Abs(stickX) < deadZone) stickX = 0f;
+        if (Mathf.Abs(stickY) < deadZone) stickY = 0f;
 
         // 横回転の入力がない場合、かつプレイヤーが移動中なら、カメラを自動で背面へ移動させる
-        if (vertical ==0)
+        if (stickX ==0)
         {
             Rigidbody rb = target.GetComponent<Rigidbody>();
             if (rb != null)
@@ -74,8 +74,8 @@ public class FollowingCamera : MonoBehaviour
         }
 
         // --- 入力から各演算値を計算 ---
-        float deltaAzimuthal = vertical * rotateSensitivity * Time.unscaledDeltaTime;
-        float deltaPolar = horizontal * zoomSensitivity * Time.unscaledDeltaTime;
+        float deltaAzimuthal = stickX * rotateSensitivity * Time.unscaledDeltaTime;
+        float deltaDistStick = stickY * zoomSensitivity * Time.unscaledDeltaTime;
 
         // スクロールホイール (Y軸スクロールが上方向で正の値を返すため、反転する)
         float deltaDistScroll = -Input.GetAxis("Mouse ScrollWheel") * scrollSensitivity;
@@ -100,7 +100,7 @@ public class FollowingCamera : MonoBehaviour
         azimuthalAngle -= deltaAzimuthal;
         azimuthalAngle = Mathf.Repeat(azimuthalAngle, 360f);
 
-        distance += deltaPolar + deltaDistScroll + deltaDistPinch;
+        distance += deltaDistStick + deltaDistScroll + deltaDistPinch;
         distance = Mathf.Clamp(distance, minDistance, maxDistance);
 
         // 追従対象のY座標を固定して上下の移動量を無くす
